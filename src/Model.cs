@@ -182,7 +182,7 @@ namespace RoCaptain
         {
             // The trailing separator keeps a sibling folder such as "media2" from matching, and
             // the media folder itself does not count. A null or malformed path gives false.
-            try { return Path.GetFullPath(path).StartsWith(Path.GetFullPath(Media) + "\\", StringComparison.OrdinalIgnoreCase); }
+            try { return Path.GetFullPath(path).StartsWith(Path.GetFullPath(Media) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
         }
 
