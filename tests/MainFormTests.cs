@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -22,6 +23,35 @@ namespace RoCaptain
             string file = Path.Combine(Run.Folder(), "pic.png");
             using (var b = new Bitmap(40, 30)) b.Save(file);
             return file;
+        }
+
+        [Fact]
+        public void SendingPicksTheRunOfTheChosenAIAndTheFinishedReplyIsSaved()
+        {
+            AiHelp.Install(true);
+            Secrets.SaveKey("sk-chosen");
+            using (var form = Window(new Store { Provider = "codex" }))
+            {
+                Assert.Null(form.Send("  \n "));
+                var run = form.Send("Make a door");
+                Assert.IsType<CodexRun>(run);
+                run.Stop();
+            }
+            using (var form = Window(new Store { UseApiKey = true }))
+            {
+                var run = form.Send("Make a door");
+                Assert.IsType<ApiRun>(run);
+                run.Stop();
+            }
+            using (var form = Window(new Store()))
+            {
+                var run = form.Send("Make a door");
+                Assert.IsType<ClaudeRun>(run);
+                for (int i = 0; i < 600 && !run.Finished; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                var saved = Store.Load().Chats.Single(c => c.Id == run.Chat.Id).Msgs.Last();
+                Assert.StartsWith("You said: Make a door", saved.Text);
+                Assert.Contains(saved.Steps, s => s.StartsWith("Tokens"));
+            }
         }
 
         [Fact]
