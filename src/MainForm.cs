@@ -670,7 +670,7 @@ namespace RoCaptain
             if (store.UseApiKey && store.Provider != "codex")
             {
                 var key = new TextBox { Font = Theme.F10, BackColor = Theme.Field, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
-                                        UseSystemPasswordChar = true, Location = new Point(0, y + Theme.S(5)), Width = w - Theme.S(200) };
+                                        UseSystemPasswordChar = true, Location = new Point(0, y + Theme.S(5)), Width = w - Theme.S(240) };
                 body.Controls.Add(key);
                 var save = new PillButton("Save key", false);
                 save.Pressed += () => { if (key.Text.Trim().Length > 0) { Secrets.SaveKey(key.Text.Trim()); CheckAi(); } };
