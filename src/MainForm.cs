@@ -598,10 +598,10 @@ namespace RoCaptain
 
         static int Words(Control body, string text, Color color, int y)
         {
-            var l = new Label { Text = text, Font = Theme.F9, ForeColor = color, UseMnemonic = false, Location = new Point(0, y),
-                                MaximumSize = new Size(body.Width, 0), AutoSize = true };
-            body.Controls.Add(l);
-            return y + l.PreferredHeight + Theme.S(6);
+            // Measured by hand, since a label only wraps to a width it is given.
+            int h = TextRenderer.MeasureText(text, Theme.F9, new Size(body.Width, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix).Height;
+            body.Controls.Add(new Label { Text = text, Font = Theme.F9, ForeColor = color, UseMnemonic = false, Bounds = new Rectangle(0, y, body.Width, h) });
+            return y + h + Theme.S(6);
         }
 
         void OpenSettings()
