@@ -12,8 +12,7 @@ using Xunit;
 namespace RoCaptain
 {
     /// <summary>
-    /// For AiTests: the stand-ins installed under HOME, a reply run the way the window runs it, and
-    /// the least a Studio plugin does to pair with Bridge and answer a "tree" order.
+    /// For AiTests: the stand-ins installed under HOME, and a reply run the way the window runs it.
     /// </summary>
     static class AiHelp
     {
@@ -109,66 +108,5 @@ namespace RoCaptain
         }
 
         public override void Post(SendOrPostCallback d, object state) { work.Add(() => d(state)); }
-    }
-
-    /// <summary>
-    /// A minimal Studio plugin: pairs with Bridge (hello, the user allows it, hello again), then
-    /// long-polls for orders and answers "tree" with a small place. Orders keeps what it was asked.
-    /// </summary>
-    class FakeStudio : IDisposable
-    {
-        public const string Place = "Workspace\n  Baseplate (Part)\n  SpawnLocation (SpawnLocation)";
-        public readonly List<string> Orders = new List<string>();
-        readonly string client = "fake" + Guid.NewGuid().ToString("N"), root;
-        readonly string token;
-        volatile bool done;
-
-        public FakeStudio()
-        {
-            // The ports may be held for a moment by other runs of the tests.
-            bool started = false;
-            for (int i = 0; i < 20 && !(started = Bridge.Start()); i++) Thread.Sleep(500);
-            Assert.True(started, "Bridge found no free port: " + Bridge.StartError);
-            root = "http://localhost:" + Bridge.Port + "/plugin/";
-            Assert.Equal("pending", J.Str(Hello(), "status"));
-            Bridge.Decide(client, true);
-            var ok = Hello();
-            Assert.Equal("ok", J.Str(ok, "status"));
-            token = J.Str(ok, "token");
-            new Thread(Poll) { IsBackground = true }.Start();
-        }
-
-        object Hello()
-        {
-            using (var web = new WebClient())
-                return J.Parse(web.UploadString(root + "hello", "{\"client\":\"" + client + "\",\"place\":\"Test Place\",\"placeId\":\"1\"}"));
-        }
-
-        string Query { get { return "?token=" + token + "&client=" + client; } }
-
-        void Poll()
-        {
-            using (var web = new WebClient())
-                while (!done)
-                {
-                    try
-                    {
-                        var order = J.Parse(web.DownloadString(root + "poll" + Query));
-                        if (order == null) continue;
-                        string op = J.Str(order, "op");
-                        lock (Orders) Orders.Add(op + " " + Store.Json.Serialize(J.Get(order, "args")));
-                        web.UploadString(root + "result" + Query, Store.Json.Serialize(new Dictionary<string, object> {
-                            { "id", J.Str(order, "id") }, { "ok", op == "tree" }, { op == "tree" ? "result" : "error", op == "tree" ? Place : "Not in this fake." } }));
-                    }
-                    catch { if (!done) Thread.Sleep(200); }
-                }
-        }
-
-        public void Dispose()
-        {
-            done = true;
-            try { using (var web = new WebClient()) web.UploadString(root + "bye" + Query, ""); } catch { }
-            Bridge.Stop();
-        }
     }
 }

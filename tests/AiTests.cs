@@ -123,7 +123,7 @@ namespace RoCaptain
         [Fact]
         public void AToolLineReachesStudioOverMcpAndThePlaceComesBack()
         {
-            using (var studio = new FakeStudio())
+            using (var studio = Studio.Connected())
             {
                 var claude = new ClaudeRun();
                 var codex = new CodexRun();
@@ -135,10 +135,11 @@ namespace RoCaptain
                 foreach (var reply in replies)
                 {
                     Assert.Null(reply.Error);
-                    Assert.Contains("The tree tool answered:\n" + FakeStudio.Place, reply.Text);
+                    Assert.Contains("The tree tool answered:\nWorkspace (Workspace)\n  Baseplate (Part)", reply.Text);
                     Assert.Contains("Looked at Workspace", reply.Steps);
                 }
-                Assert.Equal(new[] { "tree {\"path\":\"Workspace\"}", "tree {\"path\":\"Workspace\"}" }, studio.Orders);
+                studio.WaitFor("did tree");
+                studio.WaitFor("did tree");
             }
         }
 

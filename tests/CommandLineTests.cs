@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using Xunit;
@@ -33,6 +34,21 @@ namespace RoCaptain
             string dir = Run.Folder();
             Run.Main("--video-test", Path.Combine(dir, "clip.mp4"), dir);
             Assert.StartsWith("FAILED:", File.ReadAllText(Path.Combine(dir, "video.txt")));
+        }
+
+        [Fact]
+        public void SelfTestSavesTheWindowAndEachModalThenCloses()
+        {
+            // A process of its own: the window starts Bridge and Licence, and closes the app.
+            string dir = Run.Folder();
+            using (var app = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" --selftest \"" + dir + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                app.StandardOutput.ReadToEndAsync();
+                if (!app.WaitForExit(90000)) { app.Kill(); Assert.True(false, "The self-test didn't close the app."); }
+            }
+            Assert.StartsWith("ok", File.ReadAllText(Path.Combine(dir, "selftest.txt")));
+            foreach (var name in new[] { "window", "settings", "connectrobloxstudio", "renamechat" })
+                using (var shot = new Bitmap(Path.Combine(dir, name + ".png"))) Assert.True(shot.Width > 200);
         }
     }
 }

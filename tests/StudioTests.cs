@@ -25,44 +25,6 @@ namespace RoCaptain
             public override void Stop() { }
         }
 
-        /// <summary>lua5.1 stubs/studio.lua, its output line by line, and its stdin for "click" and "unload".</summary>
-        sealed class Studio : IDisposable
-        {
-            readonly Process p;
-            readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-            public readonly List<string> Seen = new List<string>();
-
-            public Studio()
-            {
-                string root = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(root, "stubs", "studio.lua"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-                p = Process.Start(new ProcessStartInfo("lua5.1", "stubs/studio.lua")
-                {
-                    WorkingDirectory = root, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
-                });
-                new Thread(() => { string l; while ((l = p.StandardOutput.ReadLine()) != null) lines.Add(l); lines.CompleteAdding(); }) { IsBackground = true }.Start();
-            }
-
-            public void WaitFor(string text, int ms = 15000)
-            {
-                var until = DateTime.UtcNow.AddMilliseconds(ms);
-                string l;
-                while (lines.TryTake(out l, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)))
-                {
-                    Seen.Add(l);
-                    if (l.Contains(text)) return;
-                }
-                throw new Exception("The stand-in never said \"" + text + "\". It said:\n" + string.Join("\n", Seen));
-            }
-
-            public void Send(string line) { p.StandardInput.WriteLine(line); p.StandardInput.Flush(); }
-
-            public void Dispose()
-            {
-                try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); } catch { }
-            }
-        }
-
         static string Take(BlockingCollection<string> asked, int ms = 15000)
         {
             string s;
@@ -127,76 +89,67 @@ namespace RoCaptain
         [Fact]
         public void EachStudioToolAnswersFromTheStandInsPlace()
         {
-            Action<string, string> allow = (client, place) => Bridge.Decide(client, true);
-            Assert.True(Bridge.Start());
-            PluginFile.Install();
-            Bridge.PairRequested += allow;
             var run = new TestRun();
-            try
+            using (var studio = Studio.Connected())
             {
-                using (var studio = new Studio())
+                bool failed = false;
+                Func<string, Dictionary<string, object>, string> call = (tool, args) => Bridge.CallTool(run, tool, args, out failed);
+
+                string tree = call("tree", new Dictionary<string, object> { { "path", "Workspace" }, { "depth", 2 } });
+                Assert.Contains("\n  Stage1 (Folder)\n    Part (Part)\n    Part[2] (Part)\n    LavaBrick (Part, 1 inside)", tree);
+                Assert.DoesNotContain("Kill", tree);
+
+                string get = call("get", new Dictionary<string, object> { { "path", "Workspace/Stage1/Part[2]" } });
+                Assert.False(failed);
+                Assert.Contains("Kind: Part", get);
+                Assert.Contains("Transparency = 0.25", get);
+                Assert.Contains("Label = \"Halfway\"", get);
+                Assert.Contains("has only 2 called \"Part\"", call("get", new Dictionary<string, object> { { "path", "Workspace/Stage1/Part[3]" } }));
+                Assert.True(failed);
+                Assert.Contains("no \"Nope\" in Workspace", call("get", new Dictionary<string, object> { { "path", "Workspace/Nope" } }));
+
+                Assert.Contains("PlayerAdded", call("read_script", new Dictionary<string, object> { { "path", "ServerScriptService/Checkpoints" } }));
+                Assert.Contains("is a Part, not a script", call("read_script", new Dictionary<string, object> { { "path", "Workspace/Baseplate" } }));
+                Assert.True(failed);
+
+                string byName = call("search", new Dictionary<string, object> { { "query", "PART" } });
+                Assert.Contains("Workspace/Stage1/Part[2] (Part)", byName);
+                string byClass = call("search", new Dictionary<string, object> { { "class", "LuaSourceContainer" } });
+                Assert.Contains("Found 4 ", byClass);
+                Assert.Contains("StarterPlayer/StarterPlayerScripts/HudUpdater (LocalScript)", byClass);
+
+                Assert.Equal("2 selected:\nWorkspace/Stage1/Part[2] (Part)\nServerScriptService/Checkpoints (Script)", call("selection", null));
+
+                string sounds = call("find_sounds", new Dictionary<string, object> { { "query", "coin pickup" }, { "max_seconds", 1 } });
+                Assert.False(failed);
+                Assert.Contains("rbxassetid://1000000101", sounds);
+                Assert.DoesNotContain("1000000102", sounds);
+
+                Directory.CreateDirectory(Art.Folder);
+                string png = Path.Combine(Art.Folder, "coin-test.png");
+                using (var b = new Bitmap(3, 2))
                 {
-                    studio.WaitFor("connected");
-                    bool failed = false;
-                    Func<string, Dictionary<string, object>, string> call = (tool, args) => Bridge.CallTool(run, tool, args, out failed);
-
-                    string tree = call("tree", new Dictionary<string, object> { { "path", "Workspace" }, { "depth", 2 } });
-                    Assert.Contains("\n  Stage1 (Folder)\n    Part (Part)\n    Part[2] (Part)\n    LavaBrick (Part, 1 inside)", tree);
-                    Assert.DoesNotContain("Kill", tree);
-
-                    string get = call("get", new Dictionary<string, object> { { "path", "Workspace/Stage1/Part[2]" } });
-                    Assert.False(failed);
-                    Assert.Contains("Kind: Part", get);
-                    Assert.Contains("Transparency = 0.25", get);
-                    Assert.Contains("Label = \"Halfway\"", get);
-                    Assert.Contains("has only 2 called \"Part\"", call("get", new Dictionary<string, object> { { "path", "Workspace/Stage1/Part[3]" } }));
-                    Assert.True(failed);
-                    Assert.Contains("no \"Nope\" in Workspace", call("get", new Dictionary<string, object> { { "path", "Workspace/Nope" } }));
-
-                    Assert.Contains("PlayerAdded", call("read_script", new Dictionary<string, object> { { "path", "ServerScriptService/Checkpoints" } }));
-                    Assert.Contains("is a Part, not a script", call("read_script", new Dictionary<string, object> { { "path", "Workspace/Baseplate" } }));
-                    Assert.True(failed);
-
-                    string byName = call("search", new Dictionary<string, object> { { "query", "PART" } });
-                    Assert.Contains("Workspace/Stage1/Part[2] (Part)", byName);
-                    string byClass = call("search", new Dictionary<string, object> { { "class", "LuaSourceContainer" } });
-                    Assert.Contains("Found 4 ", byClass);
-                    Assert.Contains("StarterPlayer/StarterPlayerScripts/HudUpdater (LocalScript)", byClass);
-
-                    Assert.Equal("2 selected:\nWorkspace/Stage1/Part[2] (Part)\nServerScriptService/Checkpoints (Script)", call("selection", null));
-
-                    string sounds = call("find_sounds", new Dictionary<string, object> { { "query", "coin pickup" }, { "max_seconds", 1 } });
-                    Assert.False(failed);
-                    Assert.Contains("rbxassetid://1000000101", sounds);
-                    Assert.DoesNotContain("1000000102", sounds);
-
-                    Directory.CreateDirectory(Art.Folder);
-                    string png = Path.Combine(Art.Folder, "coin-test.png");
-                    using (var b = new Bitmap(3, 2))
-                    {
-                        using (var g = Graphics.FromImage(b)) g.Clear(Color.FromArgb(255, 200, 40, 10));
-                        b.Save(png);
-                    }
-                    var upload = new Dictionary<string, object> { { "file", png }, { "name", "Coin" } };
-                    run.Allow = true;
-                    Assert.Contains("as rbxassetid://", call("upload_image", upload));
-                    Assert.False(failed);
-                    studio.WaitFor("uploaded the image \"Coin\" (3x2, first pixel 200,40,10,255) for user 1161");
-                    run.Allow = false;
-                    Assert.Contains("did not allow", call("upload_image", upload));
-                    Assert.True(failed);
-
-                    // The notes belong to the connected game.
-                    Assert.Equal("4815162342", Notes.Current);
-                    call("notes", new Dictionary<string, object> { { "action", "write" }, { "name", "Systems/Lava" }, { "text", "# Lava\nKills on touch." } });
-                    call("notes", new Dictionary<string, object> { { "action", "append" }, { "name", "Systems/Lava" }, { "text", "Damage is 100." } });
-                    Assert.Equal("# Lava\nKills on touch.\nDamage is 100.", call("notes", new Dictionary<string, object> { { "action", "read" }, { "name", "Systems/Lava" } }));
-                    Assert.Contains("- Systems/Lava", call("notes", new Dictionary<string, object> { { "action", "list" } }));
-                    Assert.Contains("Systems/Lava, line 3: Damage is 100.", call("notes", new Dictionary<string, object> { { "action", "search" }, { "query", "damage" } }));
-                    Assert.Contains("Systems/Lava", RunBase.PromptFor(true));
+                    using (var g = Graphics.FromImage(b)) g.Clear(Color.FromArgb(255, 200, 40, 10));
+                    b.Save(png);
                 }
+                var upload = new Dictionary<string, object> { { "file", png }, { "name", "Coin" } };
+                run.Allow = true;
+                Assert.Contains("as rbxassetid://", call("upload_image", upload));
+                Assert.False(failed);
+                studio.WaitFor("uploaded the image \"Coin\" (3x2, first pixel 200,40,10,255) for user 1161");
+                run.Allow = false;
+                Assert.Contains("did not allow", call("upload_image", upload));
+                Assert.True(failed);
+
+                // The notes belong to the connected game.
+                Assert.Equal("4815162342", Notes.Current);
+                call("notes", new Dictionary<string, object> { { "action", "write" }, { "name", "Systems/Lava" }, { "text", "# Lava\nKills on touch." } });
+                call("notes", new Dictionary<string, object> { { "action", "append" }, { "name", "Systems/Lava" }, { "text", "Damage is 100." } });
+                Assert.Equal("# Lava\nKills on touch.\nDamage is 100.", call("notes", new Dictionary<string, object> { { "action", "read" }, { "name", "Systems/Lava" } }));
+                Assert.Contains("- Systems/Lava", call("notes", new Dictionary<string, object> { { "action", "list" } }));
+                Assert.Contains("Systems/Lava, line 3: Damage is 100.", call("notes", new Dictionary<string, object> { { "action", "search" }, { "query", "damage" } }));
+                Assert.Contains("Systems/Lava", RunBase.PromptFor(true));
             }
-            finally { Bridge.PairRequested -= allow; Bridge.ForgetAll(); Bridge.Stop(); }
         }
     }
 }
