@@ -708,6 +708,8 @@ namespace RoCaptain
             y = Buttons(body, y, install, forget);
             body.ResumeLayout();
             m.SetBodyHeight(y);
+            // The control that had the focus may be gone, and Escape and Enter need it inside.
+            if (m.Visible) m.Focus();
         }
 
         void Choose(string provider, bool apiKey)
