@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -70,24 +68,14 @@ namespace RoCaptain
             return reply;
         }
 
-        /// <summary>Starts Anthropic's API stand-in, with Api pointed at it (Api reads the address once).</summary>
+        /// <summary>Starts Anthropic's API stand-in where tests/run points Api (ANTHROPIC_BASE_URL).</summary>
         public static Process Api(string key)
         {
-            Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", "http://127.0.0.1:" + ApiPort);
-            var p = Process.Start(new ProcessStartInfo(Path.Combine(Stubs, "anthropic_api"), ApiPort + " " + key) { UseShellExecute = false, RedirectStandardOutput = true });
+            int port = new Uri(Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL")).Port;
+            var p = Process.Start(new ProcessStartInfo(Path.Combine(Stubs, "anthropic_api"), port + " " + key) { UseShellExecute = false, RedirectStandardOutput = true });
             var ready = p.StandardOutput.ReadLineAsync();
             Assert.True(ready.Wait(10000) && ready.Result.StartsWith("listening"), "The API stand-in didn't start.");
             return p;
-        }
-
-        static readonly int ApiPort = FreePort();
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 
