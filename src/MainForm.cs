@@ -60,7 +60,6 @@ namespace RoCaptain
 
             Paths.Ensure();
             store = Store.Load();
-            ClaudeLink.Provider = store.Provider;
             Bridge.AutoApply = autoChip.On = store.AutoApply;
 
             brand.Paint += (s, e) =>
