@@ -29,6 +29,13 @@ namespace RoCaptain
         }
 
         [Fact]
+        public void PingReturnsAtOnceWithoutAWindow()
+        {
+            // A window would hold Main in its message loop, and this call would not return.
+            Run.Main("--ping");
+        }
+
+        [Fact]
         public void VideoTestEndsInAFailureReportWhereThereIsNoPlayer()
         {
             string dir = Run.Folder();
