@@ -118,6 +118,7 @@ namespace RoCaptain
             modelChip.Pressed += () =>
             {
                 var menu = Theme.Menu();
+                menu.ShowCheckMargin = true;
                 foreach (var m in ClaudeLink.Models)
                 {
                     var id = m.Id;
