@@ -29,7 +29,7 @@ namespace RoCaptain
         int ticks;
 
         readonly Panel sidebar = new Panel { BackColor = Theme.Side };
-        readonly DragPanel brand = new DragPanel { BackColor = Theme.Side };
+        readonly BufferedPanel brand = new BufferedPanel { BackColor = Theme.Side };
         readonly DragPanel topBar = new DragPanel { BackColor = Theme.Bg };
         readonly PillButton newChat = new PillButton("New chat", false) { BackColor = Theme.Side };
         readonly SideList side = new SideList();
@@ -55,7 +55,7 @@ namespace RoCaptain
             StartPosition = FormStartPosition.CenterScreen;
             Size = new Size(Theme.S(1280), Theme.S(820));
             MinimumSize = new Size(Theme.S(760), Theme.S(520));
-            KeyPreview = true; AllowDrop = true; DoubleBuffered = true;
+            KeyPreview = true; DoubleBuffered = true;
             try { Icon = Icon.FromHandle(Theme.LogoBitmap(32).GetHicon()); } catch { }
 
             Paths.Ensure();
@@ -103,9 +103,8 @@ namespace RoCaptain
 
             box.KeyDown += (s, e) =>
             {
-                // Enter sends; Shift+Enter is a new line. Ctrl+V also takes a copied picture.
+                // Enter sends; Shift+Enter is a new line.
                 if (e.KeyCode == Keys.Enter && !e.Shift) { e.SuppressKeyPress = true; Send(box.Text); }
-                else if (e.KeyCode == Keys.V && e.Control && PasteAttachments()) e.SuppressKeyPress = true;
             };
             attach.Pressed += () =>
             {
@@ -113,7 +112,7 @@ namespace RoCaptain
                     Filter = "Pictures and videos|" + string.Join(";", Images.Ext.Concat(Videos.Ext).Select(x => "*" + x)) + "|All files|*.*" })
                     if (pick.ShowDialog(this) == DialogResult.OK) Attach(pick.FileNames);
             };
-            clear.Pressed += () => { attached.Clear(); problem = null; SyncComposer(); };
+            clear.Pressed += () => { DeleteMedia(attached); attached.Clear(); problem = null; SyncComposer(); };
             send.Pressed += () => { RunBase r; if (active != null && runs.TryGetValue(active, out r)) r.Stop(); else Send(box.Text); };
             modelChip.Pressed += () =>
             {
@@ -131,8 +130,6 @@ namespace RoCaptain
                 menu.Show(modelChip, new Point(0, -menu.PreferredSize.Height));
             };
             autoChip.Pressed += () => SetAutoApply(!autoChip.On);
-            DragEnter += (s, e) => { e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; };
-            DragDrop += (s, e) => Attach(e.Data.GetData(DataFormats.FileDrop) as string[] ?? new string[0]);
 
             // Bridge and Licence raise these on their own threads: the window answers on its own.
             Bridge.Changed += () => Ui(SyncStudio);
@@ -183,7 +180,6 @@ namespace RoCaptain
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             if (keyData == Keys.PageUp || keyData == Keys.PageDown) { transcript.Page(keyData == Keys.PageUp ? -1 : 1); return true; }
-            if (keyData == (Keys.Control | Keys.N)) { Open(null); return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
@@ -256,12 +252,12 @@ namespace RoCaptain
 
         // ---------- the chats ----------
 
-        /// <summary>Shows a chat; null starts a new one (an empty chat already open is reused).</summary>
+        /// <summary>Shows a chat; null starts a new one (an empty chat that already exists is reused).</summary>
         public void Open(Chat c)
         {
+            if (c == null) c = store.Chats.FirstOrDefault(x => x.Msgs.Count == 0);
             if (c == null)
             {
-                if (active != null && active.Msgs.Count == 0) { box.Focus(); return; }
                 c = new Chat { Updated = DateTime.Now.Ticks };
                 store.Chats.Add(c);
             }
@@ -373,12 +369,14 @@ namespace RoCaptain
         void Watch(RunBase run)
         {
             runs[run.Chat] = run;
-            run.Changed = r => { if (r.Chat == active) transcript.Relayout(false); };
+            run.Changed = r => { if (r.Chat == active && !IsDisposed) transcript.Relayout(false); };
             run.Ended = r =>
             {
                 runs.Remove(r.Chat);
                 r.Chat.Updated = DateTime.Now.Ticks;
                 store.Save();
+                // A run stopped by closing the window ends after the window is gone: only the chat is kept.
+                if (IsDisposed) return;
                 side.Rebuild();
                 if (r.Chat == active) ShowChat(false);
                 SyncComposer();
@@ -415,9 +413,7 @@ namespace RoCaptain
         {
             RunBase r;
             if (runs.TryGetValue(c, out r)) { r.Stop(); runs.Remove(c); }
-            foreach (var m in c.Msgs)
-                foreach (var p in m.Images)
-                    if (Paths.IsOurMedia(p)) try { File.Delete(p); } catch { }
+            foreach (var m in c.Msgs) DeleteMedia(m.Images);
             string old = Paths.OldTranscript(c.SessionId);
             if (old != null) try { File.Delete(old); } catch { }
             store.Chats.Remove(c);
@@ -428,6 +424,13 @@ namespace RoCaptain
                 Open(store.Chats.OrderByDescending(x => x.Updated).FirstOrDefault());
             }
             else side.Rebuild();
+        }
+
+        /// <summary>Deletes the copies among these pictures that Images.Prepare and Videos.Grab made; the user's own files stay.</summary>
+        static void DeleteMedia(IEnumerable<string> pictures)
+        {
+            foreach (var p in pictures)
+                if (Paths.IsOurMedia(p)) try { File.Delete(p); } catch { }
         }
 
         void Rename(Chat c)
@@ -468,22 +471,6 @@ namespace RoCaptain
                 }
             }
             SyncComposer();
-        }
-
-        bool PasteAttachments()
-        {
-            try
-            {
-                if (Clipboard.ContainsFileDropList()) { Attach(Clipboard.GetFileDropList().Cast<string>()); return true; }
-                if (!Clipboard.ContainsImage()) return false;
-                // A copied picture has no file yet: it is saved once so Prepare can treat it like one.
-                string tmp = Path.Combine(Paths.Work, "pasted-" + Guid.NewGuid().ToString("N") + ".png");
-                using (var img = Clipboard.GetImage()) img.Save(tmp, ImageFormat.Png);
-                Attach(new[] { tmp });
-                try { File.Delete(tmp); } catch { }
-                return true;
-            }
-            catch { return false; }
         }
 
         void OpenImage(string path)
@@ -546,8 +533,7 @@ namespace RoCaptain
             modelChip.Invalidate();
             autoChip.Left = modelChip.Right + Theme.S(4);
             note.ForeColor = problem != null ? Theme.Danger : Theme.Muted;
-            note.Text = problem ?? (attached.Count == 0 ? "" : attached.Count + (attached.Count == 1 ? " picture attached: " : " pictures attached: ")
-                + string.Join(", ", attached.Select(Path.GetFileName)));
+            note.Text = problem ?? (attached.Count == 0 ? "" : attached.Count + (attached.Count == 1 ? " picture attached" : " pictures attached"));
             clear.Visible = attached.Count > 0 || problem != null;
         }
 
@@ -675,7 +661,7 @@ namespace RoCaptain
                 var save = new PillButton("Save key", false);
                 save.Pressed += () => { if (key.Text.Trim().Length > 0) { Secrets.SaveKey(key.Text.Trim()); CheckAi(); } };
                 var remove = new PillButton("Remove", false);
-                remove.Pressed += () => { Secrets.ClearKey(); Refill(); };
+                remove.Pressed += () => { Secrets.ClearKey(); CheckAi(); };
                 save.Location = new Point(key.Right + Theme.S(8), y);
                 remove.Location = new Point(save.Right + Theme.S(8), y);
                 body.Controls.Add(save); body.Controls.Add(remove);
