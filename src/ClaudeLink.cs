@@ -53,7 +53,7 @@ namespace RoCaptain
         }
 
         /// <summary>
-        /// With an API key no app is needed, only the API's model ids. Otherwise Claude Code is
+        /// With an API key no app is needed, only the API's model ids and a saved key. Otherwise Claude Code is
         /// checked the way Codex.Check checks Codex: found, its version, signed in and on which plan.
         /// </summary>
         public static void Check(bool apiKey)
@@ -71,6 +71,7 @@ namespace RoCaptain
                     new ModelInfo("claude-sonnet-5-5", "Sonnet 5.5", "Fast and able, for most jobs"),
                 };
                 Plan = "Anthropic API key";
+                if (Secrets.LoadKey() == null) { State = LinkState.NotSignedIn; Detail = "Add your Anthropic API key to start chatting."; return; }
                 State = LinkState.Connected;
                 Detail = "Chatting with your own Anthropic API key.";
                 return;

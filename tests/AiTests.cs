@@ -170,8 +170,13 @@ namespace RoCaptain
             Assert.Equal(LinkState.Connected, ClaudeLink.State);
             Assert.Equal("ChatGPT  ·  Codex 0.50.0", ClaudeLink.Detail);
 
-            // With an API key no app is asked, and the models are the API's.
+            // With an API key no app is asked, and the models are the API's; without a saved key it says to add one.
             AiHelp.Install(false);
+            Secrets.ClearKey();
+            ClaudeLink.Check(true);
+            Assert.Equal(LinkState.NotSignedIn, ClaudeLink.State);
+            Assert.Contains("Add your Anthropic API key", ClaudeLink.Detail);
+            Secrets.SaveKey("sk-check");
             ClaudeLink.Check(true);
             Assert.Equal(LinkState.Connected, ClaudeLink.State);
             Assert.All(ClaudeLink.Models, m => Assert.StartsWith("claude-", m.Id));
