@@ -1,7 +1,7 @@
 -- RoCaptain's Roblox Studio plugin. It pairs with the RoCaptain app on this PC through the app's
 -- local web server, then carries out the app's orders (look at the place, find sounds, upload
 -- pictures) and sends back plain text answers for the AI.
--- Written in Lua that both Studio and Lua 5.1 run, so the app's Studio stand-in runs this very file.
+-- Written in Lua that both Studio and Lua 5.1 run.
 
 local HttpService = game:GetService("HttpService")
 local Selection = game:GetService("Selection")
@@ -145,7 +145,8 @@ function ops.get(args)
 		if ok and v ~= nil then props[#props + 1] = "  " .. name .. " = " .. show(v) end
 	end
 	if inst:IsA("LuaSourceContainer") then
-		local _, n = inst.Source:gsub("\n", "")
+		-- A newline at the very end starts no line of its own.
+		local _, n = inst.Source:gsub("\n$", ""):gsub("\n", "")
 		props[#props + 1] = "  Source: " .. (n + 1) .. " lines (read it with read_script)"
 	end
 	if #props > 0 then lines[#lines + 1] = "Properties:" for _, p in ipairs(props) do lines[#lines + 1] = p end end
@@ -168,7 +169,7 @@ function ops.read_script(args)
 		error(pathOf(inst) .. " is " .. (inst == game and "the whole game" or "a " .. inst.ClassName) .. ", not a script.", 0)
 	end
 	local source = inst.Source
-	local _, n = source:gsub("\n", "")
+	local _, n = source:gsub("\n$", ""):gsub("\n", "")
 	return "-- " .. pathOf(inst) .. " (" .. inst.ClassName .. ", " .. (n + 1) .. " lines)\n" .. source
 end
 

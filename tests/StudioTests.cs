@@ -108,7 +108,12 @@ namespace RoCaptain
                 Assert.True(failed);
                 Assert.Contains("no \"Nope\" in Workspace", call("get", new Dictionary<string, object> { { "path", "Workspace/Nope" } }));
 
-                Assert.Contains("PlayerAdded", call("read_script", new Dictionary<string, object> { { "path", "ServerScriptService/Checkpoints" } }));
+                // The script's 5 lines end in a newline, which starts no sixth.
+                var checkpoints = new Dictionary<string, object> { { "path", "ServerScriptService/Checkpoints" } };
+                string script = call("read_script", checkpoints);
+                Assert.StartsWith("-- ServerScriptService/Checkpoints (Script, 5 lines)\n", script);
+                Assert.Contains("PlayerAdded", script);
+                Assert.Contains("Source: 5 lines", call("get", checkpoints));
                 Assert.Contains("is a Part, not a script", call("read_script", new Dictionary<string, object> { { "path", "Workspace/Baseplate" } }));
                 Assert.True(failed);
 
