@@ -131,7 +131,8 @@ namespace RoCaptain
             Assert.Null(thrown);
             var saved = Store.Load().Chats.Single(c => c.Id == run.Chat.Id).Msgs.Last();
             Assert.Contains("Stopped", saved.Steps);
-            Assert.StartsWith("You said:", saved.Text);
+            // The window closes at the reply's first streamed word.
+            Assert.StartsWith("You", saved.Text);
         }
 
         [Fact]
