@@ -106,7 +106,7 @@ namespace RoCaptain
         /// <summary>
         /// Runs a command-line app to its end, or until ms have passed, and returns what it wrote:
         /// standard output, then standard error, since some apps answer on the latter. code is -1
-        /// when it could not start or ran out of time.
+        /// when it could not start or ran out of time. The callers pass a null input, so standard input is only closed.
         /// </summary>
         public static string RunQuick(string exe, string args, int ms, string input, out int code)
         {
@@ -121,11 +121,6 @@ namespace RoCaptain
                     // Both streams are read at once, so a full pipe cannot stall the app.
                     var output = p.StandardOutput.ReadToEndAsync();
                     var error = p.StandardError.ReadToEndAsync();
-                    if (input != null)
-                    {
-                        var bytes = new UTF8Encoding(false).GetBytes(input);
-                        p.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
-                    }
                     p.StandardInput.Close();
                     if (!p.WaitForExit(ms)) { Kill(p); return "It didn't answer within " + ms / 1000 + " seconds."; }
                     code = p.ExitCode;

@@ -141,7 +141,7 @@ namespace RoCaptain
             active = store.Chats.FirstOrDefault(c => c.Id == store.ActiveChat);
             side.Active = active;
             side.Rebuild();
-            ShowChat(true);
+            ShowChat();
             SyncComposer();
         }
 
@@ -265,12 +265,12 @@ namespace RoCaptain
             side.Active = c;
             store.ActiveChat = c.Id;
             side.Rebuild();
-            ShowChat(true);
+            ShowChat();
             SyncComposer();
             box.Focus();
         }
 
-        void ShowChat(bool jump)
+        void ShowChat()
         {
             var blocks = new List<Block>();
             RunBase run = null;
@@ -291,7 +291,6 @@ namespace RoCaptain
             }
             foreach (var b in blocks) b.MouseWheel += (s, e) => transcript.Wheel(e.Delta);
             transcript.SetContent(blocks, blocks.Count == 0 ? new WelcomeBlock() : null);
-            if (!jump) transcript.Relayout(false);
         }
 
         /// <summary>
@@ -361,7 +360,7 @@ namespace RoCaptain
             }
             store.Save();
             side.Rebuild();
-            if (chat == active) ShowChat(true);
+            if (chat == active) ShowChat();
             SyncComposer();
             return run;
         }
@@ -378,7 +377,7 @@ namespace RoCaptain
                 // A run stopped by closing the window ends after the window is gone: only the chat is kept.
                 if (IsDisposed) return;
                 side.Rebuild();
-                if (r.Chat == active) ShowChat(false);
+                if (r.Chat == active) ShowChat();
                 SyncComposer();
             };
         }
@@ -718,17 +717,15 @@ namespace RoCaptain
             bool answered = false;
             var allow = new PillButton("Allow", true);
             var deny = new PillButton("Don't allow", false);
-            allow.Pressed += () => { answered = true; Pair(client, true); m.DialogResult = DialogResult.OK; };
-            deny.Pressed += () => { answered = true; Pair(client, false); m.DialogResult = DialogResult.Cancel; };
+            allow.Pressed += () => { answered = true; Bridge.Decide(client, true); m.DialogResult = DialogResult.OK; };
+            deny.Pressed += () => { answered = true; Bridge.Decide(client, false); m.DialogResult = DialogResult.Cancel; };
             m.Accept = allow;
             m.SetBodyHeight(Buttons(m.Body, y + Theme.S(6), allow, deny));
             ShowModal(m);
             // Closing the question without an answer refuses, so the plugin isn't left waiting.
-            if (!answered) Pair(client, false);
+            // Bridge keeps the answer; PairedChanged saves it.
+            if (!answered) Bridge.Decide(client, false);
         }
-
-        /// <summary>The answer to a pairing question. Bridge keeps it; PairedChanged saves it.</summary>
-        public void Pair(string client, bool allow) { Bridge.Decide(client, allow); }
 
         // ---------- the self-test ----------
 

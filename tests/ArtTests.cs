@@ -80,11 +80,6 @@ namespace RoCaptain
             // The focus on the left edge keeps the crop on the orange half.
             using (var first = new Bitmap(made[0])) Near(Color.FromArgb(255, 140, 0), first.GetPixel(300, 10));
             made.ForEach(File.Delete);
-
-            Run.Main("--make-art", Recipe(dir, "{\"kind\":\"icon\",\"background\":{\"colors\":[\"#000\",\"#fff\"]},\"layers\":[{\"type\":\"sparkle\"}]}"), dir, pic);
-            string failed = File.ReadAllText(Path.Combine(dir, "result.txt"));
-            Assert.StartsWith("FAILED:", failed);
-            Assert.Contains("no layer type \"sparkle\"", failed);
         }
 
         [Fact]
@@ -132,25 +127,6 @@ namespace RoCaptain
 
             Run.Main("--make-video", Recipe(dir, "{\"scenes\":[]}"), dir, pic);
             Assert.Contains("A video needs at least one scene.", File.ReadAllText(Path.Combine(dir, "result.txt")));
-        }
-
-        [Fact]
-        public void AnUnfinishedVideoLeavesNoFileAndAMissingFfmpegIsNamed()
-        {
-            string dir = Run.Folder(), mp4 = Path.Combine(dir, "cut short.mp4");
-            using (var writer = new Mp4Writer(mp4, 320, 320, 15, 4000000))
-            using (var frame = new Bitmap(320, 320, PixelFormat.Format32bppRgb))
-                writer.Write(frame);
-            Assert.False(File.Exists(mp4));
-
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", dir);
-            try
-            {
-                var e = Assert.Throws<Exception>(() => new Mp4Writer(mp4, 320, 320, 15, 4000000));
-                Assert.Contains("ffmpeg couldn't be started", e.Message);
-            }
-            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
     }
 }

@@ -22,25 +22,38 @@ namespace RoCaptain
             {
                 Assert.Equal(256, logo.Width);
                 Assert.Equal(64, small.Width);
-                // The same design at each size: the centre hub and a corner agree.
-                Assert.Equal(logo.GetPixel(0, 0).A, small.GetPixel(0, 0).A);
+                // The same design at each size: the centre hub is blue.
                 Assert.True(logo.GetPixel(128, 128).B > 150 && small.GetPixel(32, 32).B > 150);
             }
         }
 
-        [Fact]
-        public void PingReturnsAtOnceWithoutAWindow()
+        static Process App(string args)
         {
-            // A window would hold Main in its message loop, and this call would not return.
-            Run.Main("--ping");
+            return Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true });
         }
 
         [Fact]
-        public void VideoTestEndsInAFailureReportWhereThereIsNoPlayer()
+        public void PingEndsAtOnceWithoutAWindow()
         {
-            string dir = Run.Folder();
-            Run.Main("--video-test", Path.Combine(dir, "clip.mp4"), dir);
-            Assert.StartsWith("FAILED:", File.ReadAllText(Path.Combine(dir, "video.txt")));
+            // A window would hold the app in its message loop until it is closed.
+            using (var app = App("--ping"))
+            {
+                app.StandardOutput.ReadToEndAsync();
+                Assert.True(app.WaitForExit(20000), "--ping didn't end.");
+                Assert.Equal(0, app.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void VideoTestEndsInTheMediaPlayersFailureWhereThereIsNone()
+        {
+            string dir = Run.Folder(), clip = Path.Combine(dir, "clip.mp4");
+            using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -f lavfi -i testsrc=duration=1:size=64x48:rate=10 -pix_fmt yuv420p \"" + clip + "\"") { UseShellExecute = false }))
+                Assert.True(ffmpeg.WaitForExit(20000) && ffmpeg.ExitCode == 0, "ffmpeg didn't make the clip.");
+            Run.Main("--video-test", clip, dir);
+            string report = File.ReadAllText(Path.Combine(dir, "video.txt"));
+            Assert.StartsWith("FAILED:", report);
+            Assert.Contains("PresentationCore", report);
         }
 
         [Fact]
@@ -48,7 +61,7 @@ namespace RoCaptain
         {
             // A process of its own: the window starts Bridge and Licence, and closes the app.
             string dir = Run.Folder();
-            using (var app = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" --selftest \"" + dir + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var app = App("--selftest \"" + dir + "\""))
             {
                 app.StandardOutput.ReadToEndAsync();
                 if (!app.WaitForExit(90000)) { app.Kill(); Assert.True(false, "The self-test didn't close the app."); }

@@ -141,7 +141,7 @@ namespace RoCaptain
             using (var form = Window(new Store()))
             {
                 string client = "pairtest" + System.Guid.NewGuid().ToString("N").Substring(0, 12);
-                form.Pair(client, true);
+                Bridge.Decide(client, true);
                 for (int i = 0; i < 20; i++) Application.DoEvents();
                 Assert.Contains(client, Bridge.Paired);
                 Assert.Contains(client, Store.Load().PairedPlugins);

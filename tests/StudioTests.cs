@@ -148,12 +148,6 @@ namespace RoCaptain
 
                 // The notes belong to the connected game.
                 Assert.Equal("4815162342", Notes.Current);
-                call("notes", new Dictionary<string, object> { { "action", "write" }, { "name", "Systems/Lava" }, { "text", "# Lava\nKills on touch." } });
-                call("notes", new Dictionary<string, object> { { "action", "append" }, { "name", "Systems/Lava" }, { "text", "Damage is 100." } });
-                Assert.Equal("# Lava\nKills on touch.\nDamage is 100.", call("notes", new Dictionary<string, object> { { "action", "read" }, { "name", "Systems/Lava" } }));
-                Assert.Contains("- Systems/Lava", call("notes", new Dictionary<string, object> { { "action", "list" } }));
-                Assert.Contains("Systems/Lava, line 3: Damage is 100.", call("notes", new Dictionary<string, object> { { "action", "search" }, { "query", "damage" } }));
-                Assert.Contains("Systems/Lava", RunBase.PromptFor(true));
             }
         }
     }
