@@ -53,8 +53,9 @@ namespace RoCaptain
         }
 
         /// <summary>
-        /// With an API key no app is needed, only the API's model ids and a saved key. Otherwise Claude Code is
-        /// checked the way Codex.Check checks Codex: found, its version, signed in and on which plan.
+        /// With an API key no app is needed, only the API's model ids and a saved key. Otherwise
+        /// Claude Code is checked the way Codex.Check checks Codex: found, its version, signed in
+        /// and on which plan.
         /// </summary>
         public static void Check(bool apiKey)
         {
@@ -106,7 +107,8 @@ namespace RoCaptain
         /// <summary>
         /// Runs a command-line app to its end, or until ms have passed, and returns what it wrote:
         /// standard output, then standard error, since some apps answer on the latter. code is -1
-        /// when it could not start or ran out of time. The callers pass a null input, so standard input is only closed.
+        /// when it could not start or ran out of time. The callers pass a null input, so standard
+        /// input is only closed.
         /// </summary>
         public static string RunQuick(string exe, string args, int ms, string input, out int code)
         {
