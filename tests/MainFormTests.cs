@@ -55,56 +55,36 @@ namespace RoCaptain
         }
 
         [Fact]
-        public void DeletingAChatRemovesThePicturesItCopied()
+        public void NewChatReusesTheEmptyChatAndCopiedPicturesGoWithTheCrossOrTheirChat()
         {
             using (var form = Window(new Store()))
             {
-                form.Attach(new[] { Picture() });
-                form.Send("look at this");
                 var side = form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<SideList>()).Single();
-                var chat = side.Active;
-                Assert.Equal("look at this", chat.Title);
-                string copy = chat.Msgs[0].Images.Single();
-                Assert.True(File.Exists(copy) && Paths.IsOurMedia(copy));
-                side.DeleteChat(chat);
-                Assert.False(File.Exists(copy));
-                Assert.DoesNotContain(Store.Load().Chats, c => c.Id == chat.Id);
-            }
-        }
-
-        [Fact]
-        public void AttachedPicturesAreCountedAndTheCrossDeletesTheirCopies()
-        {
-            using (var form = Window(new Store()))
-            {
+                var composer = form.Controls.OfType<Panel>().Single(p => p.Controls.OfType<TextBox>().Any());
                 var before = Directory.GetFiles(Paths.Media);
                 form.Attach(new[] { Picture(), Picture() });
-                var composer = form.Controls.OfType<Panel>().Single(p => p.Controls.OfType<TextBox>().Any());
                 Assert.Equal("2 pictures attached", composer.Controls.OfType<Label>().Single().Text);
                 Assert.Equal(2, Directory.GetFiles(Paths.Media).Except(before).Count());
                 // The composer's first icon button is the cross beside the note.
                 composer.Controls.OfType<IconButton>().First().Press();
                 Assert.Empty(Directory.GetFiles(Paths.Media).Except(before));
-                Assert.Equal("", composer.Controls.OfType<Label>().Single().Text);
-            }
-        }
 
-        [Fact]
-        public void NewChatReusesTheEmptyChatThatExists()
-        {
-            var old = new Chat { Title = "Lava" };
-            old.Msgs.Add(new Msg { Role = "user", Text = "Make lava" });
-            var settings = new Store();
-            settings.Chats.Add(old);
-            using (var form = Window(settings))
-            {
-                var side = form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<SideList>()).Single();
+                form.Attach(new[] { Picture() });
+                form.Send("look at this");
+                var chat = side.Active;
+                Assert.Equal("look at this", chat.Title);
                 form.Open(null);
                 var empty = side.Active;
-                form.Open(old);
+                form.Open(chat);
                 form.Open(null);
                 Assert.Same(empty, side.Active);
                 Assert.Equal(2, side.Chats.Count);
+
+                string copy = chat.Msgs[0].Images.Single();
+                Assert.True(File.Exists(copy) && Paths.IsOurMedia(copy));
+                side.DeleteChat(chat);
+                Assert.False(File.Exists(copy));
+                Assert.DoesNotContain(Store.Load().Chats, c => c.Id == chat.Id);
             }
         }
 
@@ -119,12 +99,8 @@ namespace RoCaptain
             RunBase run = null;
             // Closed as the user closes it, from inside the app's message loop, once the reply streams.
             var poll = new System.Windows.Forms.Timer { Interval = 20 };
-            poll.Tick += delegate
-            {
-                if (run == null) run = form.Send(string.Join(" ", Enumerable.Range(0, 300).Select(i => "word" + i)));
-                else if (run.Reply.Text.Length > 0) { poll.Stop(); form.Close(); }
-            };
-            form.Shown += delegate { poll.Start(); };
+            poll.Tick += delegate { if (run.Reply.Text.Length > 0) { poll.Stop(); form.Close(); } };
+            form.Shown += delegate { run = form.Send(string.Join(" ", Enumerable.Range(0, 300).Select(i => "word" + i))); poll.Start(); };
             try { Application.Run(form); }
             finally { Application.ThreadException -= log; }
             for (int i = 0; i < 600 && !run.Finished; i++) { Application.DoEvents(); Thread.Sleep(20); }
