@@ -15,9 +15,13 @@ namespace RoCaptain {
         /// The first answer wins; later calls from either side are ignored.
         /// </summary>
         public void Resolve(bool allow) {
-            if (Resolved) return;
-            Allowed = allow;
-            Resolved = true;
+            // The check and the answer are one step under the lock, so the card and the worker
+            // can't both pass the check and the later answer can't overwrite the first.
+            lock (done) {
+                if (Resolved) return;
+                Allowed = allow;
+                Resolved = true;
+            }
             done.Set();
         }
 
@@ -27,7 +31,7 @@ namespace RoCaptain {
         /// </summary>
         public bool Wait(int ms) {
             done.WaitOne(ms);
-            return Resolved && Allowed;
+            lock (done) return Resolved && Allowed;
         }
     }
 }
