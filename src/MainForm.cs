@@ -60,6 +60,8 @@ namespace RoCaptain
 
             Paths.Ensure();
             store = Store.Load();
+            // A failed save is shown beside the composer, unless the window is already gone.
+            store.SaveFailed = text => { problem = text; if (!IsDisposed) SyncComposer(); };
             Bridge.AutoApply = autoChip.On = store.AutoApply;
 
             brand.Paint += (s, e) =>

@@ -57,6 +57,8 @@ namespace RoCaptain
         public bool UseApiKey;
         public string Provider;
         public bool AutoApply;
+        /// <summary>Told when a save fails, so the user learns that the latest changes weren't kept.</summary>
+        [ScriptIgnore] public Action<string> SaveFailed;
 
         // A corrupt or half-written store is copied aside before the next save
         // replaces it, and an empty store is used instead.
@@ -123,7 +125,7 @@ namespace RoCaptain
                 else
                     File.Move(tmp, Paths.StoreFile);
             }
-            catch { }
+            catch (Exception e) { if (SaveFailed != null) SaveFailed("Couldn't save your chats: " + e.Message); }
         }
     }
 
