@@ -258,7 +258,9 @@ namespace RoCaptain {
             // poll would hold the lock and stall hello, bye and every connection check.
             lock (gate) { q = queue; }        // this plugin session's queue
             Dictionary<string, object> order = null; bool got = false;
-            try { got = q.TryTake(out order, 20000); } catch {}
+            // An order whose wait has timed out was already reported as failed, so it is dropped
+            // here rather than carried out late, where a retry would do it twice.
+            try { while ((got = q.TryTake(out order, 20000)) && !waiting.ContainsKey((string)order["id"])) {} } catch {}
             // lastSeen is refreshed again after the wait, so a plugin that only long-polls still
             // counts as seen. This only happens if it is still the active client, because a hello
             // or bye may have replaced it during the 20 s.
@@ -306,7 +308,7 @@ namespace RoCaptain {
             catch { result = "Roblox Studio reconnected just then. Try again."; return false; }   // order dropped while being added
             bool answered = w.Done.WaitOne(waitMs);
             // The waiter is removed whether or not an answer came. A result that arrives later
-            // finds no waiter and is dropped by Result.
+            // finds no waiter and is dropped by Result; an order still queued is dropped by Poll.
             Waiter ignore; waiting.TryRemove(id, out ignore);
             if (!answered) {
                 result = op == "playtest"
