@@ -65,7 +65,8 @@ class CodexRun : RunBase {
 		var psi = ClaudeLink.StartInfo(exe, string.Join(" ", args.Select(ClaudeLink.Quote)));
 		psi.RedirectStandardInput = true;
 		proc = new Process { StartInfo = psi };
-		proc.Start();
+		// Done never runs for a process that can't start, so the run is unregistered here.
+		try { proc.Start(); } catch { Bridge.Unregister(this); throw; }
 		group = new ProcessGroup(proc);
 
 		// Standard input is closed after the message, so Codex sees the end of it.

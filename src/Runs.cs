@@ -241,7 +241,15 @@ class ClaudeRun : RunBase {
 		var bytes = new UTF8Encoding(false).GetBytes(line);
 
 		proc = new Process { StartInfo = psi };
-		proc.Start();
+		// Finish never runs for a process that can't start, so its cleanup is done here before
+		// the caller shows the error.
+		try { proc.Start(); }
+		catch {
+			Bridge.Unregister(this);
+			try { File.Delete(promptFile); } catch { }
+			if (toolsFile != null) try { File.Delete(toolsFile); } catch { }
+			throw;
+		}
 		group = new ProcessGroup(proc);
 
 		// Standard input is closed after the one message, so the tool sees the end of its input.
