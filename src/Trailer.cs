@@ -52,7 +52,9 @@ namespace RoCaptain
             // Count limits are checked before any scene bitmap is allocated.
             if (scenes.Length > 30) throw new Exception("At most 30 scenes.");
             var sc = new List<Scene>();
-            // The finally disposes every scene's bitmaps whether rendering succeeds or throws.
+            var shots = new List<Bitmap>();
+            // The finally disposes every scene's bitmaps and the preview shots whether rendering
+            // succeeds or throws.
             try
             {
                 double total = 0;
@@ -96,7 +98,6 @@ namespace RoCaptain
                     for (double t = st; t < sc[si].Seconds - 1e-6; t += 1.0 / fps)
                         frames.Add(new KeyValuePair<int, double>(si, t));
                 }
-                var shots = new List<Bitmap>();
                 // Six sample indices fall at the centres of six equal spans: 180 frames give 14,
                 // 44, 74, 104, 134 and 164. With fewer than six frames, duplicates collapse and
                 // fewer shots are kept.
@@ -125,12 +126,12 @@ namespace RoCaptain
                     mp4.Finish();
                 }
                 preview = Sheet(shots, W / 4, H / 4);
-                foreach (Bitmap b in shots) b.Dispose();
                 return path;
             }
             finally
             {
                 foreach (Scene s in sc) { if (s.Back != null) s.Back.Dispose(); if (s.Over != null) s.Over.Dispose(); }
+                foreach (Bitmap b in shots) b.Dispose();
             }
         }
 
