@@ -487,9 +487,9 @@ class ApiRun : RunBase {
 						case "message_delta":
 							// Each message_delta keeps the last stop reason that was not null.
 							stop = J.Str(J.Get(ev, "delta"), "stop_reason") ?? stop;
-							var t2 = J.Get(ev, "usage");
-							var o = J.Num(t2, "output_tokens");
-							if (o > 0) tokens = o;
+							var usage = J.Get(ev, "usage");
+							var output = J.Num(usage, "output_tokens");
+							if (output > 0) tokens = output;
 							break;
 						case "error":
 							serverError = J.Str(J.Get(ev, "error"), "message") ?? "Claude ran into a problem.";
@@ -504,10 +504,9 @@ class ApiRun : RunBase {
 		}
 
 		if (stopped) return null;   // finished quietly, no error to show
-		double tk = tokens; string sr = stop;
 		Post(delegate {
-			if (tk > 0) Reply.Steps.Add("Wrote the reply  ·  " + tk.ToString("N0") + " tokens");
-			if (sr == "max_tokens") Reply.Text += "\n\n(The reply got cut off because it was very long. Ask me to continue.)";
+			if (tokens > 0) Reply.Steps.Add("Wrote the reply  ·  " + tokens.ToString("N0") + " tokens");
+			if (stop == "max_tokens") Reply.Text += "\n\n(The reply got cut off because it was very long. Ask me to continue.)";
 			Notify();
 		});
 		if (serverError != null) return "Claude couldn't finish: " + serverError;
