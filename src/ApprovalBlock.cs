@@ -31,7 +31,7 @@ namespace RoCaptain {
             if (!string.IsNullOrEmpty(a.Detail)) {
                 // The flags match the paint call. The width leaves 12 pixels of inner padding on
                 // each side, and the 20 added below gives 10 above and 10 under the text.
-                int dh = TextRenderer.MeasureText(a.Detail, Theme.Mono, new Size(cw - Theme.S(24), int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.ExpandTabs).Height;
+                int dh = TextRenderer.MeasureText(a.Detail, Theme.Mono, new Size(cw - Theme.S(24), int.MaxValue), TF | TextFormatFlags.ExpandTabs).Height;
                 detailR = new Rectangle(pad, y + Theme.S(10), cw, dh + Theme.S(20));
                 y = detailR.Bottom;
             }
@@ -62,7 +62,7 @@ namespace RoCaptain {
             if (!detailR.IsEmpty) {
                 Theme.FillRound(g, detailR, Theme.S(8), Theme.Field);
                 Theme.StrokeRound(g, detailR, Theme.S(8), Theme.Border, 1);
-                TextRenderer.DrawText(g, a.Detail, Theme.Mono, new Rectangle(detailR.X + Theme.S(12), detailR.Y + Theme.S(10), detailR.Width - Theme.S(24), detailR.Height - Theme.S(20)), Theme.Soft, Theme.Field, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.ExpandTabs);
+                TextRenderer.DrawText(g, a.Detail, Theme.Mono, new Rectangle(detailR.X + Theme.S(12), detailR.Y + Theme.S(10), detailR.Width - Theme.S(24), detailR.Height - Theme.S(20)), Theme.Soft, Theme.Field, TF | TextFormatFlags.ExpandTabs);
             }
             Button(g, allowR, "Allow", hover == 1, a.IsDelete ? Theme.Danger : Theme.Accent, a.IsDelete ? Theme.DangerHover : Theme.AccentHover, a.IsDelete ? Color.White : Theme.OnAccent);
             Button(g, denyR, "Don't allow", hover == 0, Theme.Panel2, Theme.Panel3, Theme.Text);

@@ -364,7 +364,7 @@ namespace RoCaptain
                     // An empty code body is measured as one space, so the panel keeps one line of
                     // height. The flags here must match the paint call, or the wrapped height will
                     // not fit the drawn text.
-                    Size sz = TextRenderer.MeasureText(s.Text.Length == 0 ? " " : s.Text, Theme.Mono, new Size(w - 2 * pad, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.ExpandTabs);
+                    Size sz = TextRenderer.MeasureText(s.Text.Length == 0 ? " " : s.Text, Theme.Mono, new Size(w - 2 * pad, int.MaxValue), TF | TextFormatFlags.ExpandTabs);
                     int ch = sz.Height;
                     // The panel starts 2 px below the running top and holds the header, the code
                     // and padding above and below.
@@ -376,7 +376,7 @@ namespace RoCaptain
                 }
                 else
                 {
-                    int h = TextRenderer.MeasureText(s.Text, s.Kind == 1 ? Theme.B12 : Theme.F105, new Size(w, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak).Height;
+                    int h = TextRenderer.MeasureText(s.Text, s.Kind == 1 ? Theme.B12 : Theme.F105, new Size(w, int.MaxValue), TF).Height;
                     // A heading gets 6 px of extra space above it, except when it is the first
                     // segment.
                     s.R = new Rectangle(0, top + (s.Kind == 1 && top > 0 ? Theme.S(6) : 0), w - 1, h);
@@ -412,10 +412,10 @@ namespace RoCaptain
                     if (hv) Theme.FillRound(g, s.Copy, Theme.S(6), Theme.Panel3);
                     Theme.Glyph(g, done ? "\uE73E" : "\uE8C8", 8.5f, new Rectangle(s.Copy.X + Theme.S(6), s.Copy.Y, Theme.S(18), s.Copy.Height), done ? Theme.Good : (hv ? Theme.Text : Theme.Muted));
                     TextRenderer.DrawText(g, done ? "Copied" : "Copy", Theme.F9, new Rectangle(s.Copy.X + Theme.S(26), s.Copy.Y, s.Copy.Width - Theme.S(26), s.Copy.Height), done ? Theme.Good : (hv ? Theme.Text : Theme.Muted), TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
-                    TextRenderer.DrawText(g, s.Text, Theme.Mono, new Rectangle(s.R.X + pad, hd.Bottom + pad - Theme.S(2), s.R.Width - 2 * pad, s.R.Bottom - hd.Bottom - pad), Theme.Soft, Theme.Field, TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.ExpandTabs);
+                    TextRenderer.DrawText(g, s.Text, Theme.Mono, new Rectangle(s.R.X + pad, hd.Bottom + pad - Theme.S(2), s.R.Width - 2 * pad, s.R.Bottom - hd.Bottom - pad), Theme.Soft, Theme.Field, TF | TextFormatFlags.ExpandTabs);
                 }
                 else
-                    TextRenderer.DrawText(g, s.Text, s.Kind == 1 ? Theme.B12 : Theme.F105, s.R, Theme.Text, Theme.Bg, TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
+                    TextRenderer.DrawText(g, s.Text, s.Kind == 1 ? Theme.B12 : Theme.F105, s.R, Theme.Text, Theme.Bg, TF);
             }
         }
         protected override void OnMouseMove(MouseEventArgs e)
