@@ -55,17 +55,17 @@ namespace RoCaptain
                     var recipe = J.Parse(File.ReadAllText(args[1])) as Dictionary<string, object>;
                     // what follows the recipe: the pictures to use
                     var extra = args.Skip(3).ToList();
-                    string note, path;
+                    string preview, path;
                     if (args[0] == "--make-art")
                     {
-                        path = Art.Make(recipe, extra, out note);
+                        path = Art.Make(recipe, extra, out preview);
                     }
                     else
                     {
-                        path = Trailer.Make(recipe, extra, null, out note);
+                        path = Trailer.Make(recipe, extra, null, out preview);
                     }
-                    // note holds the preview as base64 JPEG data.
-                    File.WriteAllBytes(Path.Combine(args[2], "preview.jpg"), Convert.FromBase64String(note));
+                    // The preview is base64 JPEG data.
+                    File.WriteAllBytes(Path.Combine(args[2], "preview.jpg"), Convert.FromBase64String(preview));
                     File.WriteAllText(Path.Combine(args[2], "result.txt"), "ok " + path);
                 }
                 catch (Exception thrown)
@@ -81,7 +81,7 @@ namespace RoCaptain
                 // image.txt; any picture an action produces is written out next to it.
                 Directory.CreateDirectory(args[2]);
                 var report = new StringBuilder();
-                var directory = new List<string> { args[1] };
+                var pictures = new List<string> { args[1] };
                 string[] questions = {
                     "{\"action\":\"info\"}",
                     "{\"action\":\"boxes\"}",
@@ -94,7 +94,7 @@ namespace RoCaptain
                 {
                     try
                     {
-                        var answer = ImageTools.Run(J.Parse(question) as Dictionary<string, object>, directory);
+                        var answer = ImageTools.Run(J.Parse(question) as Dictionary<string, object>, pictures);
                         report.Append("== " + question + "\r\n" + answer + "\r\n\r\n");
                         // Null means the action produced no picture.
                         var picture = Bridge.TakeImage();
@@ -122,7 +122,7 @@ namespace RoCaptain
                 Directory.CreateDirectory(args[2]);
                 try
                 {
-                    var directory = new List<string> { args[1] };
+                    var pictures = new List<string> { args[1] };
                     var report = "";
                     string[] kinds = {
                         "{\"kind\":\"thumbnail\",\"name\":\"art test\",\"background\":{\"picture\":1,\"focus\":[0.5,0.4],\"darken\":0.25,\"vignette\":0.6}," +
@@ -137,14 +137,14 @@ namespace RoCaptain
                     foreach (var text in kinds)
                     {
                         var recipe = J.Parse(text) as Dictionary<string, object>;
-                        string note;
-                        var path = Art.Make(recipe, directory, out note);
+                        string preview;
+                        var path = Art.Make(recipe, pictures, out preview);
                         var keep = Path.Combine(args[2], Path.GetFileName(path));
                         File.Copy(path, keep, true); // the "media" folder can be cleared away; this stays
                         // The copy is made before the delete, so the result survives even if the
                         // delete throws.
                         File.Delete(path);
-                        File.WriteAllBytes(Path.ChangeExtension(keep, ".preview.jpg"), Convert.FromBase64String(note));
+                        File.WriteAllBytes(Path.ChangeExtension(keep, ".preview.jpg"), Convert.FromBase64String(preview));
                         report += "ok " + keep + "\r\n";
                     }
                     File.WriteAllText(Path.Combine(args[2], "art.txt"), report);
