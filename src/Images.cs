@@ -75,8 +75,8 @@ namespace RoCaptain
             {
                 // Only these formats may go out as they are; .bmp and any decodable .webp are
                 // always re-encoded to JPEG.
-                bool Fresh = (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".gif");
-                if (Fresh && size <= MaxSendBytes && Math.Max(img.Width, img.Height) <= MaxSide)
+                bool asIs = (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".gif");
+                if (asIs && size <= MaxSendBytes && Math.Max(img.Width, img.Height) <= MaxSide)
                 {
                     // .jpeg is saved as .jpg; MediaType gives image/jpeg for both.
                     string keep = System.IO.Path.Combine(Paths.Media, name + (ext == ".jpeg" ? ".jpg" : ext)); // untouched
