@@ -62,13 +62,13 @@ namespace RoCaptain
         static volatile string token;
         static volatile bool cancelLink;
         static int busy;
-        static Action gm;            // raised when the answer changes
+        static Action changed;       // raised when the answer changes
         public static event Action Changed
         {
-            // Lock-free add. If another thread swapped gm between the read and the exchange, the
-            // loop retries on the new value.
-            add { Action a = gm, b; do { b = a; a = Interlocked.CompareExchange(ref gm, (Action)Delegate.Combine(b, value), b); } while (a != b); }
-            remove { Action a = gm, b; do { b = a; a = Interlocked.CompareExchange(ref gm, (Action)Delegate.Remove(b, value), b); } while (a != b); }
+            // Lock-free add. If another thread swapped the handlers between the read and the
+            // exchange, the loop retries on the new value.
+            add { Action a = changed, b; do { b = a; a = Interlocked.CompareExchange(ref changed, (Action)Delegate.Combine(b, value), b); } while (a != b); }
+            remove { Action a = changed, b; do { b = a; a = Interlocked.CompareExchange(ref changed, (Action)Delegate.Remove(b, value), b); } while (a != b); }
         }
 
         static Licence()
@@ -117,7 +117,7 @@ namespace RoCaptain
 
         // ---------------- background ------------------------------------------
 
-        static void Notify() { Action a = gm; if (a != null) try { a(); } catch { } }
+        static void Notify() { Action a = changed; if (a != null) try { a(); } catch { } }
 
         // Ability guides, served as-is.
         public static int SkillCount { get { return skills.Guides.Count; } }
